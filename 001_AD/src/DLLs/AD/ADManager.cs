@@ -257,13 +257,13 @@ namespace ADLibrary
             switch (objectType)
             {
                 case ADObjectsType.AD_USERS :
-                    return "(&(objectClass=user)(!objectClass=computer)(!objectClass=contact)(!objectClass=group))"; 
+                    return "(&(objectClass=user)(!(objectClass=computer))(!(objectClass=contact))(!(objectClass=group)))"; 
                 case ADObjectsType.AD_CONTACTS :
-                    return "(&(!objectClass=user)(!objectClass=computer)(objectClass=contact)(!objectClass=group))";
+                    return "(&(!(objectClass=user))(!(objectClass=computer))(objectClass=contact)(!(objectClass=group)))";
                 case ADObjectsType.AD_GROUPS :
-                    return "(&(!objectClass=user)(!objectClass=computer)(!objectClass=contact)(objectClass=group))";
+                    return "(&(!(objectClass=user))(!(objectClass=computer))(!(objectClass=contact))(objectClass=group))";
                 case ADObjectsType.AD_COMPUTERS :
-                    return "(&(objectClass=user)(objectClass=computer)(!objectClass=contact)(!objectClass=group))";
+                    return "(&(objectClass=user)(objectClass=computer)(!(objectClass=contact))(!(objectClass=group)))";
                 default :
                     m_logger.WriteToLog(LogLevel.ERROR, string.Format("Could not take the filter for strange object type '{0}'",
                         objectType));
@@ -517,13 +517,13 @@ namespace ADLibrary
                     i = 0;
                     foreach (string propertyKey in AllProperties)
                     {
-                        if (sr.Properties[propertyKey].Count != 0)
+                        if (sr.Properties[propertyKey] != null && sr.Properties[propertyKey].Count != 0)
                         {
                             string value = sr.Properties[propertyKey][0].ToString();
                             if (propertyKey == "objectguid")
                             {
-                                Guid aGuid = new Guid((byte[])sr.Properties[propertyKey][0]);
-                                value = aGuid.ToString();
+                                byte[] guidBytes = sr.Properties[propertyKey][0] as byte[];
+                                value = guidBytes == null ? "" : new Guid(guidBytes).ToString();
                             }
                             else if (objectsCollection.licenseLimit != -1 &&
                                 (propertyKey == "cn" || propertyKey == "name"))
