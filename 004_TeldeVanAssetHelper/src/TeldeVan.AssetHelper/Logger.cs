@@ -36,7 +36,7 @@ namespace SystemLibrary
             Directory.CreateDirectory(LogFolder);
             m_stream = new FileStream(Path.Combine(LogFolder, prefix + ".log"),
                 FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
-            m_writer = new StreamWriter(m_stream, Encoding.UTF8);
+            m_writer = new StreamWriter(m_stream, new UTF8Encoding(false));
             m_writer.AutoFlush = true;
         }
 

@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using BaseApplication;
+using SystemLibrary;
+using Xunit;
+
+namespace BulkADExportTool.Tests
+{
+    public class BaseAppFormTests
+    {
+        private class TestAppForm : BaseAppForm
+        {
+            public TestAppForm(string loggerPrefix) : base(loggerPrefix)
+            {
+            }
+
+            public Logger Log
+            {
+                get { return m_logger; }
+            }
+
+            public void OpenFeedbackControl()
+            {
+                ShowFeedbackControl();
+            }
+        }
+
+        private static string ReadLog(string prefix, long from)
+        {
+            using (FileStream stream = new FileStream(Path.Combine(Logger.LogFolder, prefix + ".log"),
+                FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (StreamReader reader = new StreamReader(stream))
+            {
+                stream.Seek(from, SeekOrigin.Begin);
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void LogsTheAssemblyAndSystemInformationAndClosesTheLogWithTheForm()
+        {
+            string prefix = "BaseAppFormTest" + Guid.NewGuid().ToString("N");
+            long systemInfoLength = ReadLog("SystemInfo", 0).Length;
+            TestAppForm form = new TestAppForm(prefix);
+            form.Show();
+            form.Close();
+            form.Log.WriteToLog(LogLevel.Info, "after close");
+
+            string log = ReadLog(prefix, 0);
+            Assert.Contains("Runtime version: ", log);
+            Assert.Contains("Loaded assembly: BaseApplication", log);
+            Assert.DoesNotContain("after close", log);
+            Assert.Contains("Try to Dump System Info.", ReadLog("SystemInfo", systemInfoLength));
+        }
+
+        [Fact]
+        public void ClosedFeedbackControlLeavesItsOwner()
+        {
+            using (TestAppForm form = new TestAppForm("BaseAppFormTest"))
+            {
+                form.Show();
+                form.OpenFeedbackControl();
+                FeedbackControl control = form.Controls.OfType<FeedbackControl>().Single();
+                ((Button)control.Controls.Find("closeButton", true).Single()).PerformClick();
+                Assert.Empty(form.Controls.OfType<FeedbackControl>());
+                form.Close();
+            }
+        }
+    }
+}
