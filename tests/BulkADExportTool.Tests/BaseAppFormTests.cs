@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BaseApplication;
@@ -27,32 +26,21 @@ namespace BulkADExportTool.Tests
             }
         }
 
-        private static string ReadLog(string prefix, long from)
-        {
-            using (FileStream stream = new FileStream(Path.Combine(Logger.LogFolder, prefix + ".log"),
-                FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-            using (StreamReader reader = new StreamReader(stream))
-            {
-                stream.Seek(from, SeekOrigin.Begin);
-                return reader.ReadToEnd();
-            }
-        }
-
         [Fact]
         public void LogsTheAssemblyAndSystemInformationAndClosesTheLogWithTheForm()
         {
             string prefix = "BaseAppFormTest" + Guid.NewGuid().ToString("N");
-            long systemInfoLength = ReadLog("SystemInfo", 0).Length;
+            long systemInfoLength = LoggerTests.ReadLog("SystemInfo", 0).Length;
             TestAppForm form = new TestAppForm(prefix);
             form.Show();
             form.Close();
             form.Log.WriteToLog(LogLevel.Info, "after close");
 
-            string log = ReadLog(prefix, 0);
+            string log = LoggerTests.ReadLog(prefix, 0);
             Assert.Contains("Runtime version: ", log);
             Assert.Contains("Loaded assembly: BaseApplication", log);
             Assert.DoesNotContain("after close", log);
-            Assert.Contains("Try to Dump System Info.", ReadLog("SystemInfo", systemInfoLength));
+            Assert.Contains("Try to Dump System Info.", LoggerTests.ReadLog("SystemInfo", systemInfoLength));
         }
 
         [Fact]

@@ -7,12 +7,13 @@ namespace BulkADExportTool.Tests
 {
     public class LoggerTests
     {
-        private static string ReadLog(string prefix)
+        internal static string ReadLog(string prefix, long from = 0)
         {
             using (FileStream stream = new FileStream(Path.Combine(Logger.LogFolder, prefix + ".log"),
-                FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (StreamReader reader = new StreamReader(stream))
             {
+                stream.Seek(from, SeekOrigin.Begin);
                 return reader.ReadToEnd();
             }
         }
