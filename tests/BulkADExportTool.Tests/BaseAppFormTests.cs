@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using BaseApplication;
@@ -30,13 +31,14 @@ namespace BulkADExportTool.Tests
         public void LogsTheAssemblyAndSystemInformationAndClosesTheLogWithTheForm()
         {
             string prefix = "BaseAppFormTest" + Guid.NewGuid().ToString("N");
-            long systemInfoLength = LoggerTests.ReadLog("SystemInfo", 0).Length;
+            FileInfo systemInfoLog = new FileInfo(Path.Combine(Logger.LogFolder, "SystemInfo.log"));
+            long systemInfoLength = systemInfoLog.Exists ? systemInfoLog.Length : 0;
             TestAppForm form = new TestAppForm(prefix);
             form.Show();
             form.Close();
             form.Log.WriteToLog(LogLevel.Info, "after close");
 
-            string log = LoggerTests.ReadLog(prefix, 0);
+            string log = LoggerTests.ReadLog(prefix);
             Assert.Contains("Runtime version: ", log);
             Assert.Contains("Loaded assembly: BaseApplication", log);
             Assert.DoesNotContain("after close", log);

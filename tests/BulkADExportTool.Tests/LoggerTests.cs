@@ -10,7 +10,7 @@ namespace BulkADExportTool.Tests
         internal static string ReadLog(string prefix, long from = 0)
         {
             using (FileStream stream = new FileStream(Path.Combine(Logger.LogFolder, prefix + ".log"),
-                FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (StreamReader reader = new StreamReader(stream))
             {
                 stream.Seek(from, SeekOrigin.Begin);
