@@ -92,8 +92,7 @@ namespace BulkADExportTool.Tests
         [Fact]
         public void ExportsTheCheckedTypesWithTrialFromTheEleventhUser()
         {
-            string status = Export(new ADManager(DirectoryServerFixture.Server, DirectoryServerFixture.Domain,
-                DirectoryServerFixture.User, DirectoryServerFixture.Password), "users", "groups");
+            string status = Export(ADManagerTests.Connect(), "users", "groups");
 
             Assert.Equal(new[] { "Groups.csv", "Users.csv" }, Directory.GetFiles(m_folder).Select(Path.GetFileName).OrderBy(name => name));
             string[] users = File.ReadAllLines(Path.Combine(m_folder, "Users.csv"));
@@ -107,8 +106,7 @@ namespace BulkADExportTool.Tests
         [Fact]
         public void ExportWithoutObjectsReportsTheErrorAndGoesOn()
         {
-            ADManager manager = new ADManager(DirectoryServerFixture.Server, DirectoryServerFixture.Domain,
-                DirectoryServerFixture.User, DirectoryServerFixture.Password);
+            ADManager manager = ADManagerTests.Connect();
             manager.DirectoryObject = new DirectoryEntry("LDAP://localhost/CN=Users,DC=example,DC=lan",
                 DirectoryServerFixture.User, DirectoryServerFixture.Password);
             string status = Export(manager, "contacts", "groups");

@@ -23,7 +23,7 @@ namespace BulkADExportTool.Tests
             }
         }
 
-        private static ADManager Connect()
+        internal static ADManager Connect()
         {
             return new ADManager(DirectoryServerFixture.Server, DirectoryServerFixture.Domain,
                 DirectoryServerFixture.User, DirectoryServerFixture.Password);
