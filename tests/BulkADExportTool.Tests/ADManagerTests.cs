@@ -92,6 +92,14 @@ namespace BulkADExportTool.Tests
             Assert.All(lines.Skip(1).Take(10), line => Assert.NotEqual("Trial", line.Split(';')[nameColumn]));
             Assert.All(lines.Skip(11), line => Assert.Equal("Trial", line.Split(';')[nameColumn]));
             Assert.All(lines.Skip(11), line => Assert.Equal("Trial", line.Split(';')[cnColumn]));
+
+            ADObjectCollection quoted = manager.GetADObjects(ADObjectsType.AD_CONTACTS, "sn=Quoted", "&");
+            quoted.licenseLimit = 10;
+            Assert.StartsWith("\"Sales; North\";\"Sales; North\";", Save(manager, quoted, null)[1]);
+            string path = Path.GetTempFileName();
+            Assert.True(manager.SaveADObjects(quoted, path, ",", null));
+            Assert.Contains(",\"CN=Person,CN=Schema,CN=Configuration,DC=example,DC=lan\",", File.ReadAllText(path));
+            File.Delete(path);
         }
 
         [Fact]
@@ -122,6 +130,20 @@ namespace BulkADExportTool.Tests
             Assert.True(manager.AddADObject(contact, ADObjectsType.AD_CONTACTS));
             Assert.Contains("AddedContact", Names(manager.GetADObjects(ADObjectsType.AD_CONTACTS, "", "")));
             Assert.False(manager.AddADObject(contact, ADObjectsType.AD_CONTACTS));
+        }
+
+        [Fact]
+        public void RenamesTheNamedObject()
+        {
+            ADManager manager = Connect();
+            Hashtable contact = new Hashtable();
+            contact["name"] = "RenameMe";
+            contact["objectclass"] = "contact";
+            Assert.True(manager.AddADObject(contact, ADObjectsType.AD_CONTACTS));
+            manager.RenameADObject(DirectoryServerFixture.Server, "CN=RenameMe,DC=example,DC=lan", DirectoryServerFixture.Password, "RenamedContact");
+            List<string> contacts = Names(manager.GetADObjects(ADObjectsType.AD_CONTACTS, "", ""));
+            Assert.Contains("RenamedContact", contacts);
+            Assert.DoesNotContain("RenameMe", contacts);
         }
     }
 }

@@ -533,7 +533,7 @@ namespace ADLibrary
                                     value = "Trial";
                                 }
                             }
-                            else if (value.Contains(DEAFULT_AD_FIELDS_SEPARATOR) ||
+                            if (value.Contains(separator) ||
                                 value.Contains("\""))
                             {
                                 value = ProcessADValue(value);
@@ -1212,7 +1212,7 @@ namespace ADLibrary
 
         public void RenameADObject(string server, string objectName, string password, string newName)
         {
-            DirectoryEntry de = new DirectoryEntry("LDAP://" + server + "/" + m_selectedDomain, m_selectedDomain, password);
+            DirectoryEntry de = new DirectoryEntry("LDAP://" + server + "/" + objectName, m_userName, password);
             de.Rename("CN=" + newName);
         }
 
@@ -1226,7 +1226,7 @@ namespace ADLibrary
                 list.Add(dc.Name);
             }
 
-            DirectoryEntry de = new DirectoryEntry("LDAP://CN=users,DC=fabricam,DC=com");
+            DirectoryEntry de = new DirectoryEntry("LDAP://CN=users,DC=" + friendlyDomainName.Replace(".", ",DC="));
             // A new DirectorySearcher using the DirectoryEntry instance as its root  
             DirectorySearcher ds = new DirectorySearcher(de);
             // Find all objects  
@@ -1237,7 +1237,7 @@ namespace ADLibrary
             try
             {
                 DirectoryContext context = new DirectoryContext(DirectoryContextType.Domain,
-                    m_selectedDomain);
+                    friendlyDomainName);
                   
                 Domain adDomainInfo = Domain.GetDomain(context);
                 domain = adDomainInfo.Name;
