@@ -34,12 +34,12 @@ namespace BulkADExportTool.Tests
             return collection.searchResult.Cast<SearchResult>().Select(result => result.Properties["cn"][0].ToString()).ToList();
         }
 
-        private static string[] Save(ADManager manager, ADObjectCollection collection, IEventsHandler handler)
+        private static string[] Save(ADManager manager, ADObjectCollection collection, IEventsHandler handler, string separator = ";")
         {
             string path = Path.GetTempFileName();
             try
             {
-                Assert.True(manager.SaveADObjects(collection, path, handler));
+                Assert.True(manager.SaveADObjects(collection, path, separator, handler));
                 return File.ReadAllLines(path, Encoding.GetEncoding("windows-1251"));
             }
             finally
@@ -96,10 +96,7 @@ namespace BulkADExportTool.Tests
             ADObjectCollection quoted = manager.GetADObjects(ADObjectsType.AD_CONTACTS, "sn=Quoted", "&");
             quoted.licenseLimit = 10;
             Assert.StartsWith("\"Sales; North\";\"Sales; North\";", Save(manager, quoted, null)[1]);
-            string path = Path.GetTempFileName();
-            Assert.True(manager.SaveADObjects(quoted, path, ",", null));
-            Assert.Contains(",\"CN=Person,CN=Schema,CN=Configuration,DC=example,DC=lan\",", File.ReadAllText(path));
-            File.Delete(path);
+            Assert.Contains(",\"CN=Person,CN=Schema,CN=Configuration,DC=example,DC=lan\",", Save(manager, quoted, null, ",")[1]);
         }
 
         [Fact]
