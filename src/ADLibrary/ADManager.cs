@@ -572,8 +572,7 @@ namespace ADLibrary
 
         public static ArrayList GetDomainControllers()
         {
-            m_logger.WriteToLog(LogLevel.DEBUG_INFO, 
-                String.Format("Try to get the domain controllers.", new object[] { }));
+            m_logger.WriteToLog(LogLevel.DEBUG_INFO, "Try to get the domain controllers.");
             ArrayList pArray = new ArrayList();
             Domain domain = Domain.GetCurrentDomain();
 
@@ -1168,11 +1167,11 @@ namespace ADLibrary
                 DomainCollection domainCollection = forest.Domains;
 
                 result = new string[domainCollection.Count];
-                int num = 0;
+                int index = 0;
                 foreach (Domain domain in domainCollection)
                 {
-                    result[num] = domain.Name + " --> " + GetDomainControllerName(domain.Name, userDomainName, userName, userPassword);
-                    num++;
+                    result[index] = domain.Name + " --> " + GetDomainControllerName(domain.Name, userDomainName, userName, userPassword);
+                    index++;
                 }
             }
 
