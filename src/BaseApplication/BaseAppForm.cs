@@ -34,10 +34,10 @@ namespace BaseApplication
             m_logger = new Logger(loggerPrefix);
             m_logger.DumpAssemplyInformation();
 
-            SystemInfo SystemInfo = new SystemInfo();
-            if (SystemInfo != null)
+            SystemInfo systemInfo = new SystemInfo();
+            if (systemInfo != null)
             {
-                SystemInfo.DumpSystemInfo();
+                systemInfo.DumpSystemInfo();
             }
 
             try
@@ -141,10 +141,10 @@ namespace BaseApplication
 
         protected void ShowFeedbackControl()
         {
-            FeedbackControl Control = new FeedbackControl(this, GetInfoCenter());
-            Controls.Add(Control);
-            Control.BringToFront();
-            Control.Focus();
+            FeedbackControl feedbackControl = new FeedbackControl(this, GetInfoCenter());
+            Controls.Add(feedbackControl);
+            feedbackControl.BringToFront();
+            feedbackControl.Focus();
         }
 
         private void BaseAppForm_FormClosed(object sender, FormClosedEventArgs e)
