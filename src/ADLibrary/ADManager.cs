@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 using System.Windows.Forms;
 using System.DirectoryServices;
 using System.DirectoryServices.ActiveDirectory;
@@ -441,6 +442,7 @@ namespace ADLibrary
 
         public bool SaveADObjects(ADObjectCollection objectsCollection, string filePath, string separator, Encoding encoding, IEventsHandler callbackHandler)
         {
+            StreamWriter sw = null;
             try
             {
                 m_logger.WriteToLog(LogLevel.DEBUG_INFO, string.Format(
@@ -459,7 +461,7 @@ namespace ADLibrary
                 {
                     encoding = Encoding.GetEncoding("windows-1251");
                 }
-                StreamWriter sw = new StreamWriter(filePath, false, encoding);
+                sw = new StreamWriter(filePath, false, encoding);
                 if (sw == null)
                 {
                     m_logger.WriteToLog(LogLevel.ERROR, 
@@ -491,7 +493,7 @@ namespace ADLibrary
 
                 foreach (string propertyKey in sr2Copy.Properties.PropertyNames)
                 {
-                    if (m_propertiesNames[(int)objectsCollection.objectsType].IndexOf(propertyKey) == -1)
+                    if (!m_propertiesNames[(int)objectsCollection.objectsType].Cast<string>().Any(name => string.Equals(name, propertyKey, StringComparison.OrdinalIgnoreCase)))
                     {
                         AllProperties.Add(propertyKey);
                     }
@@ -534,7 +536,7 @@ namespace ADLibrary
                                 }
                             }
                             if (value.Contains(separator) ||
-                                value.Contains("\""))
+                                value.Contains("\"") || value.Contains("\n") || value.Contains("\r"))
                             {
                                 value = ProcessADValue(value);
                             }
@@ -560,11 +562,15 @@ namespace ADLibrary
                 timeElapsd = m_timer.Elapsed;
                 m_logger.WriteToLog(LogLevel.DEBUG_INFO, string.Format(
                     "Result saving: Number of objects: {0}, time elapsed: {1} sec", 
-                    writed + 1, timeElapsd));
+                    writed, timeElapsd));
             }
             catch(Exception ex)
             {
                 m_logger.WriteToLog(LogLevel.DEBUG_ERROR, "An error occurred during the saving AD objects.", ex);
+                if (sw != null)
+                {
+                    sw.Close();
+                }
                 throw ex;
             }
             return true;
@@ -1243,7 +1249,7 @@ namespace ADLibrary
             }
             catch (System.DirectoryServices.DirectoryServicesCOMException E)
             {
-                domain = E.Message.ToString();
+                m_logger.WriteToLog(LogLevel.ERROR, "Could not get the domain " + friendlyDomainName, E);
             }
             
             return (domain);

@@ -95,7 +95,7 @@ namespace BulkADExportTool.Tests
             string status = Export(ADManagerTests.Connect(), "users", "groups");
 
             Assert.Equal(new[] { "Groups.csv", "Users.csv" }, Directory.GetFiles(m_folder).Select(Path.GetFileName).OrderBy(name => name));
-            string[] users = File.ReadAllLines(Path.Combine(m_folder, "Users.csv"));
+            string[] users = ADManagerTests.ReadRecords(Path.Combine(m_folder, "Users.csv"));
             int nameColumn = Array.IndexOf(users[0].Split(';'), "name");
             Assert.All(users.Skip(1).Take(10), line => Assert.NotEqual("Trial", line.Split(';')[nameColumn]));
             Assert.All(users.Skip(11), line => Assert.Equal("Trial", line.Split(';')[nameColumn]));

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using ADLibrary;
+using SystemLibrary;
 using Xunit;
 
 namespace BulkADExportTool.Tests
@@ -16,9 +17,14 @@ namespace BulkADExportTool.Tests
         private class CountingHandler : IEventsHandler
         {
             public List<int> Saved = new List<int>();
+            public Exception Failure;
 
             public void onADItemSaved(int index)
             {
+                if (Failure != null)
+                {
+                    throw Failure;
+                }
                 Saved.Add(index);
             }
         }
@@ -34,13 +40,37 @@ namespace BulkADExportTool.Tests
             return collection.searchResult.Cast<SearchResult>().Select(result => result.Properties["cn"][0].ToString()).ToList();
         }
 
+        /// <summary>
+        /// The records of a saved file: a line break inside quotes stays in its record.
+        /// </summary>
+        internal static string[] ReadRecords(string path)
+        {
+            List<string> records = new List<string>();
+            StringBuilder record = new StringBuilder();
+            bool quoted = false;
+            foreach (char ch in File.ReadAllText(path, Encoding.GetEncoding("windows-1251")))
+            {
+                quoted ^= ch == '"';
+                if (ch == '\n' && !quoted)
+                {
+                    records.Add(record.ToString());
+                    record.Clear();
+                }
+                else
+                {
+                    record.Append(ch);
+                }
+            }
+            return records.ToArray();
+        }
+
         private static string[] Save(ADManager manager, ADObjectCollection collection, IEventsHandler handler, string separator = ";")
         {
             string path = Path.GetTempFileName();
             try
             {
                 Assert.True(manager.SaveADObjects(collection, path, separator, handler));
-                return File.ReadAllLines(path, Encoding.GetEncoding("windows-1251"));
+                return ReadRecords(path);
             }
             finally
             {
@@ -78,14 +108,18 @@ namespace BulkADExportTool.Tests
             ADObjectCollection users = manager.GetADObjects(ADObjectsType.AD_USERS, "", "");
             users.licenseLimit = 10;
             CountingHandler handler = new CountingHandler();
+            long logLength = new FileInfo(Path.Combine(Logger.LogFolder, "GeneralAD.log")).Length;
             string[] lines = Save(manager, users, handler);
 
             string[] header = lines[0].Split(';');
             ArrayList names = ADManager.GetPropertiesNames()[(int)ADObjectsType.AD_USERS];
             Assert.Equal(names.Cast<string>(), header.Take(names.Count));
+            Assert.Equal(header.Length, header.Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            Assert.Contains("Number of objects: " + users.searchResult.Count + ",", LoggerTests.ReadLog("GeneralAD", logLength));
             Assert.Equal(users.searchResult.Count + 1, lines.Length);
             Assert.Equal(Enumerable.Range(0, users.searchResult.Count), handler.Saved);
             Assert.Contains(lines, line => line.Contains("\"Sales; the \"\"North\"\" team\""));
+            Assert.Contains(lines, line => line.Contains(";\"Seeded user 2\nsecond line\";"));
 
             int nameColumn = Array.IndexOf(header, "name");
             int cnColumn = Array.IndexOf(header, "cn");
@@ -106,6 +140,12 @@ namespace BulkADExportTool.Tests
             ADObjectCollection nobody = manager.GetADObjects(ADObjectsType.AD_USERS, "sn=Nobody", "&");
             Exception error = Assert.Throws<Exception>(() => manager.SaveADObjects(nobody, Path.GetTempFileName(), null));
             Assert.Equal("Sorry, but there is nothing to save.", error.Message);
+
+            string path = Path.GetTempFileName();
+            CountingHandler failing = new CountingHandler { Failure = new InvalidOperationException("stopped") };
+            Assert.Throws<InvalidOperationException>(() => manager.SaveADObjects(manager.GetADObjects(ADObjectsType.AD_USERS, "", ""), path, failing));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
+            File.Delete(path);
         }
 
         [Fact]
