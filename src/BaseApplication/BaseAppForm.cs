@@ -135,8 +135,10 @@ namespace BaseApplication
 
         protected void ShowFeedbackForm()
         {
-            FeedbackForm dlg = new FeedbackForm(GetInfoCenter());
-            dlg.ShowDialog();
+            using (FeedbackForm dlg = new FeedbackForm(GetInfoCenter()))
+            {
+                dlg.ShowDialog();
+            }
         }
 
         protected void ShowFeedbackControl()
