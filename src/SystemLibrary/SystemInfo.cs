@@ -119,6 +119,8 @@ namespace SystemLibrary
         /// </summary>
         private void CollectLocalComputerInfo()
         {
+            ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection objCol = null;
             try
             {
                 m_logger.WriteToLog(LogLevel.LL_INFO, "Try to Collect Local Computer Info. ");
@@ -130,10 +132,10 @@ namespace SystemLibrary
                 SelectQuery query = new SelectQuery(wmqQuery);
 
                 // Initialize an object searcher with this query.
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                searcher = new ManagementObjectSearcher(scope, query);
 
                 // Get the results of this query.
-                ManagementObjectCollection objCol = searcher.Get();
+                objCol = searcher.Get();
 
                 foreach (ManagementObject obj in objCol)
                 {
@@ -157,6 +159,13 @@ namespace SystemLibrary
             catch (Exception ex)
             {
                 m_logger.WriteToLog(LogLevel.LL_FATAL, "Could not get the current user name and domain name. ", ex);
+            }
+            finally
+            {
+                if (objCol != null)
+                    objCol.Dispose();
+                if (searcher != null)
+                    searcher.Dispose();
             }
 
             try
@@ -187,6 +196,8 @@ namespace SystemLibrary
         /// </summary>
         public void DumpSystemInfo()
         {
+            ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection objCol = null;
             try
             {
                 m_logger.WriteToLog(LogLevel.LL_INFO, "Try to Dump System Info.");
@@ -199,10 +210,10 @@ namespace SystemLibrary
                 SelectQuery query = new SelectQuery(wmqQuery);
 
                 // Initialize an object searcher with this query.
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, query);
+                searcher = new ManagementObjectSearcher(scope, query);
 
                 // Get the results of this query.
-                ManagementObjectCollection objCol = searcher.Get();
+                objCol = searcher.Get();
 
                 m_logger.WriteToLog(LogLevel.LL_INFO, "");
                 m_logger.WriteToLog(LogLevel.LL_INFO, "================= Begin of the system information dump =================");
@@ -274,7 +285,7 @@ namespace SystemLibrary
                     if (obj.GetPropertyValue("PauseAfterReset") != null)
                         m_logger.WriteToLog(LogLevel.LL_INFO, string.Format("PauseAfterReset:\t\t{0}", obj.GetPropertyValue("PauseAfterReset")));
                     if (obj.GetPropertyValue("PowerManagementCapabilities") != null)
-                        m_logger.WriteToLog(LogLevel.LL_INFO, string.Format("PowerManagementCapabilities:\t\t{0}", obj.GetPropertyValue("PowerManagementCapabilities[]")));
+                        m_logger.WriteToLog(LogLevel.LL_INFO, string.Format("PowerManagementCapabilities:\t\t{0}", obj.GetPropertyValue("PowerManagementCapabilities")));
                     if (obj.GetPropertyValue("PowerManagementSupported") != null)
                         m_logger.WriteToLog(LogLevel.LL_INFO, string.Format("PowerManagementSupported:\t\t{0}", obj.GetPropertyValue("PowerManagementSupported")));
                     if (obj.GetPropertyValue("PowerOnPasswordStatus") != null)
@@ -317,6 +328,10 @@ namespace SystemLibrary
             }
             finally
             {
+                if (objCol != null)
+                    objCol.Dispose();
+                if (searcher != null)
+                    searcher.Dispose();
                 m_logger.WriteToLog(LogLevel.LL_INFO, "================= End of the system information dump =================");
             }
         }
@@ -382,20 +397,23 @@ namespace SystemLibrary
         {
             string os = "";
             int osArchitecture = 0;
+            ManagementObjectSearcher searcher = null;
+            ManagementObjectCollection objCol = null;
 
             try
             {
                 m_logger.WriteToLog(LogLevel.LL_INFO, "Try to get OS version. ");
 
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
+                searcher = new ManagementObjectSearcher("SELECT * FROM  Win32_OperatingSystem");
+                objCol = searcher.Get();
 
-                foreach (var managementObject in searcher.Get())
+                foreach (var managementObject in objCol)
                 {
                     object caption = managementObject.GetPropertyValue("Caption");
 
                     if (caption != null)
                     {
-                        string ver = Regex.Replace(caption.ToString(), "[^A-Za-z0-9 ]", "");
+                        string ver = Regex.Replace(caption.ToString(), "[^A-Za-z0-9. ]", "");
                         if (ver.StartsWith("Microsoft"))
                         {
                             ver = ver.Substring(9);
@@ -448,6 +466,13 @@ namespace SystemLibrary
                 m_logger.WriteToLog(LogLevel.LL_FATAL, "Could not get the OS information", ex);
                 return "";
             }
+            finally
+            {
+                if (objCol != null)
+                    objCol.Dispose();
+                if (searcher != null)
+                    searcher.Dispose();
+            }
 
             if (os == "")
             {
@@ -490,7 +515,7 @@ namespace SystemLibrary
                                     }
                                 case 10:
                                     {
-                                        if (version.Revision.ToString() == "2222A")
+                                        if (version.Build == 2222)
                                         {
                                             os = "98SE";
                                             break;
@@ -544,9 +569,19 @@ namespace SystemLibrary
                                             os = "Vista";
                                             break;
                                         }
-                                        else
+                                        else if (version.Minor == 1)
                                         {
                                             os = "7";
+                                            break;
+                                        }
+                                        else if (version.Minor == 2)
+                                        {
+                                            os = "8";
+                                            break;
+                                        }
+                                        else
+                                        {
+                                            os = "8.1";
                                             break;
                                         }
                                     }
@@ -594,7 +629,8 @@ namespace SystemLibrary
             {
                 m_logger.WriteToLog(LogLevel.LL_INFO, "Try to Get OS Architecture Legacy.");
 
-                string sArchitecturePossibilities = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+                string sArchitecturePossibilities = System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")
+                    ?? System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
                 return string.IsNullOrEmpty(sArchitecturePossibilities)
                       || string.Compare(sArchitecturePossibilities, 0, @"x86", 0, 3, true) == 0 ? 32 : 64;
             }
